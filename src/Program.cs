@@ -124,6 +124,7 @@ namespace Citrix_Storefront_Auto_App_Launcher
 					// Starting the shortcut path itself leaves it to the shell to resolve the
 					// shortcut target.
 					appStarter.StartInfo.FileName = appIconPath;
+					appStarter.StartInfo.UseShellExecute = true;
 					appStarter.Start();
 					
 					Console.ForegroundColor = ConsoleColor.Green;
