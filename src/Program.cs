@@ -66,9 +66,8 @@ namespace Citrix_Storefront_Auto_App_Launcher
 						if(!getIgnoreErrorsModeEnabled())
 							Console.ReadLine();
 						
-						// The exit code is 0 on every path, including failures, so callers cannot
-						// tell the outcomes apart by it.
-						Environment.Exit(0);
+						// This failure exits with 1, so calling scripts can tell it from success.
+						Environment.Exit(1);
 					}
 				}
 				
@@ -92,7 +91,7 @@ namespace Citrix_Storefront_Auto_App_Launcher
 				if(!getIgnoreErrorsModeEnabled())
 					Console.ReadLine();
 			
-				Environment.Exit(0);
+				Environment.Exit(1);
 			}
 			
 			
@@ -154,10 +153,11 @@ namespace Citrix_Storefront_Auto_App_Launcher
 				try
 				{
 					proc = Process.GetProcessesByName("Receiver");
-					// Only the first process with this name is killed; any further instances keep
-					// running. An empty array throws IndexOutOfRange, which the catch reports as
-					// not found.
+					// Every process with this name is killed. An empty array throws IndexOutOfRange
+					// at proc[0], which the catch reports as not found.
 					proc[0].Kill();
+					for(int i = 1; i < proc.Length; i++)
+						proc[i].Kill();
 				}
 				catch
 				{
@@ -170,6 +170,8 @@ namespace Citrix_Storefront_Auto_App_Launcher
 				{
 					proc = Process.GetProcessesByName("SelfServicePlugin");
 					proc[0].Kill();
+					for(int i = 1; i < proc.Length; i++)
+						proc[i].Kill();
 				}
 				catch
 				{
@@ -182,6 +184,8 @@ namespace Citrix_Storefront_Auto_App_Launcher
 				{
 					proc = Process.GetProcessesByName("SelfService");
 					proc[0].Kill();
+					for(int i = 1; i < proc.Length; i++)
+						proc[i].Kill();
 				}
 				catch
 				{
@@ -194,6 +198,8 @@ namespace Citrix_Storefront_Auto_App_Launcher
 				{
 					proc = Process.GetProcessesByName("wfcrun32");
 					proc[0].Kill();
+					for(int i = 1; i < proc.Length; i++)
+						proc[i].Kill();
 				}
 				catch
 				{
@@ -206,6 +212,8 @@ namespace Citrix_Storefront_Auto_App_Launcher
 				{
 					proc = Process.GetProcessesByName("concentr");
 					proc[0].Kill();
+					for(int i = 1; i < proc.Length; i++)
+						proc[i].Kill();
 				}
 				catch
 				{
@@ -218,6 +226,8 @@ namespace Citrix_Storefront_Auto_App_Launcher
 				{
 					proc = Process.GetProcessesByName("AuthManSvr");
 					proc[0].Kill();
+					for(int i = 1; i < proc.Length; i++)
+						proc[i].Kill();
 				}
 				catch
 				{
@@ -294,7 +304,7 @@ namespace Citrix_Storefront_Auto_App_Launcher
 				if(!getIgnoreErrorsModeEnabled())
 					Console.ReadLine();
 				
-				Environment.Exit(0);
+				Environment.Exit(1);
 			}
 			/*Start Citrix*/
 		}

@@ -37,7 +37,8 @@ namespace Citrix_Storefront_Auto_App_Launcher.Tests
 		}
 
 		// Runs the program to its closing prompt; if it waits for enter, checks it waits and sends it.
-		private static string Run(string folder, bool waitsForEnter, params string[] args)
+		// Checks the exit code: 1 on failure, 0 on success.
+		private static string Run(string folder, bool waitsForEnter, int exitCode, params string[] args)
 		{
 			ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
 			info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Program.dll"));
@@ -56,7 +57,7 @@ namespace Citrix_Storefront_Auto_App_Launcher.Tests
 					program.StandardInput.WriteLine();
 				}
 				Assert.True(program.WaitForExit(60000));
-				Assert.Equal(0, program.ExitCode);
+				Assert.Equal(exitCode, program.ExitCode);
 				return output.ToString();
 			}
 			finally
@@ -80,7 +81,7 @@ namespace Citrix_Storefront_Auto_App_Launcher.Tests
 		[Fact]
 		public void NoArgumentEndsWithMessageAfterEnter()
 		{
-			string output = Run(Folder("", false), true);
+			string output = Run(Folder("", false), true, 1);
 
 			Assert.Contains("No arguement provided", output);
 		}
@@ -90,7 +91,7 @@ namespace Citrix_Storefront_Auto_App_Launcher.Tests
 		{
 			string folder = FolderWithShortcut();
 
-			string output = Run(folder, false, "Notepad.lnk", "Silent:True");
+			string output = Run(folder, false, 0, "Notepad.lnk", "Silent:True");
 
 			Assert.Contains("Attempt 1 of 6.\n\nDetected shortcut", output);
 			Assert.True(Logged(folder, "Notepad started"));
@@ -99,7 +100,7 @@ namespace Citrix_Storefront_Auto_App_Launcher.Tests
 		[Fact]
 		public void SwitchInOtherCaseIsIgnored()
 		{
-			string output = Run(FolderWithShortcut(), true, "Notepad.lnk", "silent:true");
+			string output = Run(FolderWithShortcut(), true, 0, "Notepad.lnk", "silent:true");
 
 			Assert.DoesNotContain("Silent mode enabled", output);
 		}
@@ -114,7 +115,7 @@ namespace Citrix_Storefront_Auto_App_Launcher.Tests
 			Process receiver = Process.Start(receiverPath, "600");
 			try
 			{
-				string output = Run(folder, false, "Notepad.lnk", "Silent:True");
+				string output = Run(folder, false, 0, "Notepad.lnk", "Silent:True");
 
 				Assert.True(receiver.HasExited);
 				Assert.Contains("Restarting Citrix", output);
@@ -130,7 +131,7 @@ namespace Citrix_Storefront_Auto_App_Launcher.Tests
 		[Fact]
 		public void MissingClientEndsWithoutEnterWhenIgnoringErrors()
 		{
-			string output = Run(Folder("Notepad\n", false), false, "Notepad.lnk", "IgnoreErrors:True");
+			string output = Run(Folder("Notepad\n", false), false, 1, "Notepad.lnk", "IgnoreErrors:True");
 
 			Assert.Contains("Receiver.exe not found!", output);
 		}
@@ -140,7 +141,7 @@ namespace Citrix_Storefront_Auto_App_Launcher.Tests
 		{
 			string folder = Folder("", true);
 
-			string output = Run(folder, false, "Notepad.lnk", "IgnoreErrors:True", "Silent:True");
+			string output = Run(folder, false, 1, "Notepad.lnk", "IgnoreErrors:True", "Silent:True");
 
 			Assert.Contains("Attempt 6 of 6.\n\nFailed to find desktop shortcut. Program terminating.", output);
 			Assert.True(File.Exists(Path.Combine(folder, "selfservice.log")));
