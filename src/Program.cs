@@ -315,7 +315,7 @@ namespace Citrix_Storefront_Auto_App_Launcher
 			
 			try
 			{
-				currentUser = System.Environment.UserName.ToString();
+				currentUser = Environment.UserName;
 			}
 			catch
 			{
